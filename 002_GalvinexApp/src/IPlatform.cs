@@ -13,9 +13,9 @@ interface IPlatform
     void Reveal(string path);
 
     /// <summary>Which keyboard would be applied to a keystroke typed right now.</summary>
-    string CurrentInputSource();
+    string? CurrentInputSource();
 
     /// <summary>Whether this platform can name it at all, so the fact can say it could not rather than guessing.</summary>
     bool CanTellInputSource { get; }
-    string SystemFacts();
+    string? SystemFacts();
 }

@@ -252,7 +252,7 @@ internal sealed class App : Application
             // Item texts come from Lang.F with the application name filled in. The first item
             // opens the More page, and Q with the Meta modifier is the quit shortcut.
             NativeMenuItem settings = new(Lang.F("О программе «{0}»", Name)),
-                           quit = new(Lang.F("Завершить «{0}»", Name)) { Gesture = new KeyGesture(Key.Q, KeyModifiers.Meta) };
+                           quit = new(Lang.F("Завершить «{0}»", Name)) { Gesture = new KeyGesture(Key.Q, Avalonia.Input.KeyModifiers.Meta) };
             settings.Click += (_, _) => { window.Activate(); window.ShowPanel(PanelPage.More); };
             quit.Click += (_, _) => desktop.TryShutdown();
             NativeMenu menu = new();
@@ -291,7 +291,7 @@ internal sealed class App : Application
             // powered off, while nobt reports it on.
             peripheral = new SimulatedPeripheral(phone, asked.Demo is "nobt" or "btoff" ? -1 : 900)
             {
-                RadioToReport = asked.Demo == "btoff" ? RadioState.PoweredOff : RadioState.PoweredOn,
+                RadioToReport = asked.Demo == "btoff" ? RadioState.Off : RadioState.Ready,
             };
             screen = new DemoScreen(frames, phone)
             {
@@ -299,9 +299,9 @@ internal sealed class App : Application
                 Pretend = asked.Demo switch
                 {
                     "nophone" => ScreenState.NoDevice,
-                    "noperm" => ScreenState.Denied,
+                    "noperm" => ScreenState.NotAllowed,
                     "opening" => ScreenState.Opening,
-                    _ => ScreenState.Found,
+                    _ => ScreenState.Live,
                 },
             };
             platform = new NoPlatform(log.Write);

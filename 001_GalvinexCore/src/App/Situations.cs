@@ -149,7 +149,7 @@ namespace Galvinex.Core.App
             var h = f.Hid;
             if (f.BluetoothGuardTripped)
                 return new Banner(Lang.T("Управление не запущено: в прошлый раз программа на нём закрылась."),
-                    Lang.T("Запустить"), Fix.ForgiveBluetooth, wait: true, danger: false);
+                    Lang.T("Запустить"), Fix.ForgiveBluetooth, Serious: true, CanDismiss: false);
             if (!h.Connected)
             {
                 // Ready has no case, so a ready but unconnected radio falls through to the pairing
@@ -158,43 +158,43 @@ namespace Galvinex.Core.App
                 {
                     case RadioState.Off:
                         return new Banner(Lang.T("Bluetooth на Mac выключен: нажатия не дойдут."),
-                            Lang.T("Включить"), Fix.OpenBluetoothSettings, wait: true, danger: false);
+                            Lang.T("Включить"), Fix.OpenBluetoothSettings, Serious: true, CanDismiss: false);
                     case RadioState.NotAllowed:
                         return new Banner(Lang.T("Mac не разрешил программе Bluetooth: нажатия не дойдут."),
-                            Lang.T("Разрешить"), Fix.OpenBluetoothPrivacy, wait: true, danger: false);
+                            Lang.T("Разрешить"), Fix.OpenBluetoothPrivacy, Serious: true, CanDismiss: false);
                     case RadioState.Unsupported:
                         return new Banner(Lang.T("На этом Mac нет подходящего Bluetooth: управлять не получится."),
-                            null, Fix.None, wait: true, danger: false);
+                            null, Fix.None, Serious: true, CanDismiss: false);
                     case RadioState.Failed:
                         return new Banner(Lang.T("Управление по Bluetooth не включилось."),
-                            Lang.T("Повторить"), Fix.RetryBluetooth, wait: true, danger: false);
+                            Lang.T("Повторить"), Fix.RetryBluetooth, Serious: true, CanDismiss: false);
                     case RadioState.Resetting:
                         return new Banner(Lang.T("Bluetooth на Mac перезапускается…"),
-                            null, Fix.None, wait: false, danger: false);
+                            null, Fix.None, Serious: false, CanDismiss: false);
                     // An Unknown radio with no error gets no banner, and the checklist shows it as
                     // starting; with an error it reads as a failed start.
                     case RadioState.Unknown:
                         return h.Error == null ? null
                             : new Banner(Lang.T("Управление по Bluetooth не включилось."),
-                                Lang.T("Повторить"), Fix.RetryBluetooth, wait: true, danger: false);
+                                Lang.T("Повторить"), Fix.RetryBluetooth, Serious: true, CanDismiss: false);
                 }
                 // PhoneWasConnected separates first-time pairing from a lost link; both offer
                 // ShowPairing, and only the wording differs.
                 if (!f.PhoneWasConnected)
                     return new Banner(Lang.T("Осталось подключить управление (один раз)."),
-                        Lang.T("Как подключить"), Fix.ShowPairing, wait: true, danger: false);
+                        Lang.T("Как подключить"), Fix.ShowPairing, Serious: true, CanDismiss: false);
                 return new Banner(Lang.T("iPhone не подключён по Bluetooth: нажатия не дойдут."),
-                    Lang.T("Что делать"), Fix.ShowPairing, wait: true, danger: false);
+                    Lang.T("Что делать"), Fix.ShowPairing, Serious: true, CanDismiss: false);
             }
-            // Connected but not yet ready to point gives a progress banner with wait false, like
+            // Connected but not yet ready to point gives a progress banner with Serious false, like
             // the Resetting one.
             if (!h.PointReady)
-                return new Banner(Lang.T("iPhone подключается по Bluetooth…"), null, Fix.None, wait: false, danger: false);
-            // This hint needs both a picture and CardDue, and it is the only banner with danger
+                return new Banner(Lang.T("iPhone подключается по Bluetooth…"), null, Fix.None, Serious: false, CanDismiss: false);
+            // This hint needs both a picture and CardDue, and it is the only banner with CanDismiss
             // set; the Presses row can turn Bad earlier because it reads the verdict alone.
             if (picture && f.Presses.CardDue)
                 return new Banner(Lang.T("iPhone не отвечает на нажатия. Включите на нём AssistiveTouch."),
-                    Lang.T("Как включить"), Fix.ShowAssistiveTouch, wait: true, danger: true);
+                    Lang.T("Как включить"), Fix.ShowAssistiveTouch, Serious: true, CanDismiss: true);
             return null;
         }
 

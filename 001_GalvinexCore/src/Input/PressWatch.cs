@@ -168,9 +168,9 @@ public sealed class PressWatch
             // Example: presses at 0, 1000 and 2000 ms are all unanswered by 4001 ms, but the card
             // needs a Get at 6000 ms or later, since the span counts from the first press.
             var card = _unanswered >= CardPresses && overMs >= CardSpanMs;
-            // The verdict only turns to Lost or Apparently here, and it stays that way until
+            // The verdict only turns to NotAnsweredAlive or NotAnswered here, and it stays that way until
             // Answer or Reset.
-            if (card) _verdict = _alive ? PointerVerdict.Lost : PointerVerdict.Apparently;
+            if (card) _verdict = _alive ? PointerVerdict.NotAnsweredAlive : PointerVerdict.NotAnswered;
             // After a Dismiss at 3 unanswered presses, CardDue needs 6.
             return new PressState(_verdict, _unanswered, (int)Math.Min(overMs, int.MaxValue), card && _unanswered - _dismissedAt >= CardPresses);
         }

@@ -27,7 +27,7 @@ sealed class DemoScreen : IScreenSource, IDisposable
     /// What the drawn phone shows. The default is none of the problem states: the phone is drawn
     /// as if it were working.
     /// </summary>
-    public ScreenState Pretend { get; set; } = ScreenState.Ready;
+    public ScreenState Pretend { get; set; } = ScreenState.Live;
 
     readonly FrameStore _frames;
     readonly FakePhone _phone;
@@ -44,9 +44,9 @@ sealed class DemoScreen : IScreenSource, IDisposable
     }
 
     /// <summary>
-    /// Reports Waiting until Start has been called, then whatever Pretend holds.
+    /// Reports Idle until Start has been called, then whatever Pretend holds.
     /// </summary>
-    public ScreenState State => _started ? Pretend : ScreenState.Waiting;
+    public ScreenState State => _started ? Pretend : ScreenState.Idle;
     public string DeviceName => T("iPhone (показ)");
     public string? Problem => null;
 
@@ -64,7 +64,7 @@ sealed class DemoScreen : IScreenSource, IDisposable
         // The next tick repaints the phone rather than leaving the old picture in the store.
         _drawnVersion = -1;
         // Dropping any pretended problem state lets Draw resume painting on its next tick.
-        if (Pretend != ScreenState.Ready) Pretend = ScreenState.Ready;
+        if (Pretend != ScreenState.Live) Pretend = ScreenState.Live;
     }
 
     /// <summary>
@@ -75,7 +75,7 @@ sealed class DemoScreen : IScreenSource, IDisposable
 
     unsafe void Draw()
     {
-        if (Pretend != ScreenState.Ready)
+        if (Pretend != ScreenState.Live)
         {
             // A phone that is not ready shows no frame at all.
             if (_frames.Size.Item1 != 0) _frames.Clear();

@@ -148,7 +148,7 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
         // Calls are made only after the services are published and the radio is on, so a returning
         // phone finds the full table.
         if (_disposed || _callBackOff || _callBack is null || !_published
-            || _radio != RadioState.On) return;
+            || _radio != RadioState.Ready) return;
         long now = Environment.TickCount64;
 
         // A listening phone resets the run whether it came by itself or through a call; the next
@@ -751,7 +751,7 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
                 // An Unauthorized state with authorization 0 is treated as Unknown, because the
                 // user has not been asked yet.
                 _radio = authorization is 0 ? RadioState.Unknown     // not asked yet: the question may still come
-                       : RadioState.Unauthorised;
+                       : RadioState.NotAllowed;
                 break;
 
             case ObjC.CbState.PoweredOff:
@@ -759,7 +759,7 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
                 break;
 
             case ObjC.CbState.PoweredOn:
-                _radio = RadioState.On;
+                _radio = RadioState.Ready;
                 _problem = null;
                 // The call-back tick is also held back after each radio restart.
                 _nextTryAt = Environment.TickCount64 + LetThePhoneComeFirstMs;   // give the phone time to come by itself
@@ -774,6 +774,37 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
                 _radio = RadioState.Unknown;
                 break;
         }
+    }
+
+    /// <summary>
+    /// Draws up the GATT table of a keyboard and pointer and queues its services in _toAdd: the
+    /// Generic Attribute service with Service Changed, device information, battery, and the HID
+    /// service with one report characteristic per report id.
+    /// </summary>
+    private void BuildServices()
+    {
+        _serviceChanged = Characteristic(HidDescriptors.ServiceChanged, Indicate, null, 0);
+        _battery = Characteristic(HidDescriptors.BatteryLevel, Read | Notify, null, Readable);
+        // Values that never change are handed over fixed, and macOS answers their reads itself.
+        nint manufacturer = Characteristic(HidDescriptors.ManufacturerName, Read, System.Text.Encoding.UTF8.GetBytes("Galvinex"), Readable);
+        nint pnpId = Characteristic(HidDescriptors.PnpId, Read, HidDescriptors.PnpIdValue, Readable);
+        nint information = Characteristic(HidDescriptors.HidInformation, Read, HidDescriptors.HidInformationValue, Readable);
+        // The report map and the reports ask for an encrypted link, which makes the phone pair.
+        _reportMap = Characteristic(HidDescriptors.ReportMap, Read, null, ReadEncrypted);
+        _controlPoint = Characteristic(HidDescriptors.HidControlPoint, WriteWithoutResponse, null, WriteEncrypted);
+        _protocolMode = Characteristic(HidDescriptors.ProtocolMode, Read | WriteWithoutResponse, null, ReadEncrypted | WriteEncrypted);
+        _keyboardIn = Report(HidPayload.Keyboard, HidDescriptors.ReportTypeInput, Read | Notify, ReadEncrypted);
+        _keyboardOut = Report(HidPayload.Keyboard, HidDescriptors.ReportTypeOutput, Read | Write | WriteWithoutResponse, ReadEncrypted | WriteEncrypted);
+        _mouseIn = Report(HidPayload.Mouse, HidDescriptors.ReportTypeInput, Read | Notify, ReadEncrypted);
+        _absoluteIn = Report(HidPayload.Absolute, HidDescriptors.ReportTypeInput, Read | Notify, ReadEncrypted);
+        _consumerIn = Report(HidPayload.Consumer, HidDescriptors.ReportTypeInput, Read | Notify, ReadEncrypted);
+
+        _hidService = Service(HidDescriptors.HidService, information, _reportMap, _controlPoint, _protocolMode,
+                              _keyboardIn, _keyboardOut, _mouseIn, _absoluteIn, _consumerIn);
+        _toAdd.Add((Service(HidDescriptors.GenericAttributeService, _serviceChanged), "generic attribute"));
+        _toAdd.Add((Service(HidDescriptors.DeviceInformationService, manufacturer, pnpId), "device information"));
+        _toAdd.Add((Service(HidDescriptors.BatteryService, _battery), "battery"));
+        _toAdd.Add((_hidService, "HID"));
     }
 
     private static nint Uuid(string text) => ObjC.Send(ObjC.Class("CBUUID"), ObjC.Sel("UUIDWithString:"), ObjC.String(text));
@@ -1114,7 +1145,7 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
     {
         // These checks run off the queue using volatile fields; _published is checked on the
         // queue, where it is written.
-        if (_disposed || _manager is 0 || _queue is 0 || _radio != RadioState.On) return false;
+        if (_disposed || _manager is 0 || _queue is 0 || _radio != RadioState.Ready) return false;
         // True means the report was sent or put in line; false means nothing could carry it.
         bool accepted = false;
         // Sync makes each report reach CoreBluetooth or _pending before Send returns, in the order

@@ -152,9 +152,9 @@ internal sealed class MacPlatform : IPlatform
 	{
 		string? pane = fix switch
 		{
-			Fix.Permission => "x-apple.systempreferences:com.apple.preference.security?Privacy_Camera",
-			Fix.Bluetooth => "x-apple.systempreferences:com.apple.preference.security?Privacy_Bluetooth",
-			Fix.Installed => Environment.OSVersion.Version.Major >= 13
+			Fix.OpenCameraSettings => "x-apple.systempreferences:com.apple.preference.security?Privacy_Camera",
+			Fix.OpenBluetoothPrivacy => "x-apple.systempreferences:com.apple.preference.security?Privacy_Bluetooth",
+			Fix.OpenBluetoothSettings => Environment.OSVersion.Version.Major >= 13
 				? "x-apple.systempreferences:com.apple.BluetoothSettings"
 				: "x-apple.systempreferences:com.apple.preferences.Bluetooth",
 			_ => null,

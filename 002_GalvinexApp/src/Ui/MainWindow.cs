@@ -478,7 +478,7 @@ internal sealed class MainWindow : Window
         // -1 means no frame yet; a frame 1200 ms ago gives 1200, which is live while the source
         // runs, and 4000 or more is not.
         var stale = lastFrame == 0 ? -1 : now - lastFrame;
-        var live = screen == ScreenState.Running && stale >= 0 && stale < 4000;
+        var live = screen == ScreenState.Live && stale >= 0 && stale < 4000;
 
         var situation = Situations.Tell(new Facts(
             screen, p.Screen.Problem, p.Screen.DeviceName, stale,
@@ -547,7 +547,7 @@ internal sealed class MainWindow : Window
                 _keepAwakeAt = 0;
 
                 // A pairing or reconnect page has done its job once the phone is connected.
-                if (_panel.Page is PanelPage.Pair or PanelPage.Reconnect) ShowPanel(PanelPage.None);
+                if (_panel.Page is PanelPage.Pairing or PanelPage.PairingAgain) ShowPanel(PanelPage.None);
                 if (live) _picture.Tip(Lang.T("Управление подключено"), 3000);
             }
         }
@@ -572,7 +572,7 @@ internal sealed class MainWindow : Window
 
     // Only a few fixes may show in the band while a card is up.
     private static Banner BannerUnderCard(Banner banner) =>
-        banner?.Fix is Fix.OpenAccessibility or Fix.OpenBluetooth or Fix.RetryBluetooth or Fix.Listen ? banner : null;
+        banner?.Fix is Fix.OpenBluetoothPrivacy or Fix.OpenBluetoothSettings or Fix.ForgiveBluetooth or Fix.RetryBluetooth ? banner : null;
 
     // Keeps each source marked in the crash guard while it is in a step that may bring the program down.
     private void TendMarks(ScreenState screen, bool live, HidStatus hid, long now)
@@ -614,12 +614,12 @@ internal sealed class MainWindow : Window
 
         // The start is over once the source leaves the waiting and opening states; if it runs, it
         // stays marked until the picture has been steady a while.
-        if (_pictureStarting && screen is not (ScreenState.Ready or ScreenState.Opening))
+        if (_pictureStarting && screen is not (ScreenState.Idle or ScreenState.Opening))
         {
             // The mark entered by StartPicture is kept when the source runs, now held as
             // _pictureMark until the picture is steady; any other state leaves it.
             _pictureStarting = false;
-            if (screen != ScreenState.Running) log.Leave("picture");
+            if (screen != ScreenState.Live) log.Leave("picture");
             else _pictureMark = true;
         }
 
@@ -632,7 +632,7 @@ internal sealed class MainWindow : Window
         // Two cases joined by ||: the picture has been live for 3000 ms, or the source has reached
         // a failed state.
         if (_pictureMark && live && !(now - _liveSince < 3000)
-            || _pictureMark && screen is ScreenState.NotAvailable or ScreenState.Denied or ScreenState.Broken)
+            || _pictureMark && screen is ScreenState.NoDevice or ScreenState.NotAllowed or ScreenState.Failed)
         {
             _pictureMark = false;
             log.Leave("picture");
@@ -711,47 +711,47 @@ internal sealed class MainWindow : Window
         Parts.Log.Write($"[view ] the owner chose: {fix}");
         switch (fix)
         {
-            case Fix.OpenInputMonitoring or Fix.OpenAccessibility or Fix.OpenBluetooth:
+            case Fix.OpenCameraSettings or Fix.OpenBluetoothPrivacy or Fix.OpenBluetoothSettings:
                 // OpenSettings returns false when the page could not be opened; a tip then asks
                 // the owner to open it by hand.
                 if (!Parts.Platform.OpenSettings(fix))
                     _picture.Tip(Lang.T("Откройте Системные настройки вручную"), 3000);
                 break;
 
-            case Fix.ReopenPicture:
+            case Fix.RestartPicture:
                 Parts.Screen.Restart();
                 // The opening clock restarts, so the time given to Situations counts from this
                 // restart.
                 _openingSince = Environment.TickCount64;
                 break;
 
-            case Fix.RetryPicture:
+            case Fix.ForgivePicture:
                 // The trip is forgiven before the start enters the mark again.
                 Parts.Guard.Forgive("picture");
                 StartPicture();
                 break;
-            case Fix.RetryBluetooth:
+            case Fix.ForgiveBluetooth:
                 Parts.Guard.Forgive("bluetooth");
                 StartBluetooth();
                 break;
 
-            case Fix.Listen:
+            case Fix.RetryBluetooth:
                 Parts.Hid.RetryStart();
                 break;
 
-            case Fix.PairPhone:
+            case Fix.ShowPairing:
                 // A phone that was connected before gets the reconnect page, otherwise the pairing
                 // page.
-                ShowPanel(Parts.Settings.PhoneWasConnected ? PanelPage.Reconnect : PanelPage.Pair);
+                ShowPanel(Parts.Settings.PhoneWasConnected ? PanelPage.PairingAgain : PanelPage.Pairing);
                 Parts.Guard.Forgive("reconnect");
                 Parts.Hid.CallBackAgain();
                 break;
 
-            case Fix.OpenAssistiveTouch:
+            case Fix.ShowAssistiveTouch:
                 ShowPanel(PanelPage.AssistiveTouch);
                 break;
 
-            case Fix.ReplugCable:
+            case Fix.ShowCable:
                 ShowPanel(PanelPage.Cable);
                 break;
         }

@@ -198,14 +198,14 @@ internal sealed class PictureView : Control, IPhoneSurface
     }
 
     /// <summary>
-    /// Moves and any other button kinds give None.
+    /// Moves and any other button kinds give Other.
     /// </summary>
     private static PointerButton ButtonOf(PointerUpdateKind kind) => kind switch
     {
-        PointerUpdateKind.LeftButtonPressed or PointerUpdateKind.LeftButtonReleased => PointerButton.Primary,
-        PointerUpdateKind.RightButtonPressed or PointerUpdateKind.RightButtonReleased => PointerButton.Secondary,
+        PointerUpdateKind.LeftButtonPressed or PointerUpdateKind.LeftButtonReleased => PointerButton.Left,
+        PointerUpdateKind.RightButtonPressed or PointerUpdateKind.RightButtonReleased => PointerButton.Right,
         PointerUpdateKind.MiddleButtonPressed or PointerUpdateKind.MiddleButtonReleased => PointerButton.Middle,
-        _ => PointerButton.None
+        _ => PointerButton.Other
     };
 
     protected override void OnPointerMoved(PointerEventArgs e)
@@ -229,9 +229,9 @@ internal sealed class PictureView : Control, IPhoneSurface
         PointerPointProperties properties = e.GetCurrentPoint(this).Properties;
         PointerButton button = ButtonOf(properties.PointerUpdateKind);
         // While the keys are not taken, Control with a left press stands in for a right press.
-        if (button == PointerButton.Primary && e.KeyModifiers.HasFlag(KeyModifiers.Control)
+        if (button == PointerButton.Left && e.KeyModifiers.HasFlag(KeyModifiers.Control)
             && !Typing)
-            button = PointerButton.Secondary;
+            button = PointerButton.Right;
         // Marking the event handled stops it travelling to parent controls.
         Input?.PointerDown(PlaceOf(_mouse), button);
         e.Handled = true;

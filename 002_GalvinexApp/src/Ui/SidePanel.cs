@@ -127,7 +127,7 @@ internal sealed class SidePanel : Border
             case PanelPage.PairingAgain:
                 _title.Text = Lang.T("iPhone не подключён");
                 BuildSteps(Situations.PairingAgainSteps, null);
-                _body.Children.Add(Widgets.Button(Lang.T("Bluetooth на Mac"), () => _owner.Apply(Fix.OpenBluetooth), filled: false));
+                _body.Children.Add(Widgets.Button(Lang.T("Bluetooth на Mac"), () => _owner.Apply(Fix.OpenBluetoothSettings), filled: false));
                 _body.Children.Add(Widgets.Button(Lang.T("Как в первый раз"), () => _owner.ShowPanel(PanelPage.Pairing), filled: false));
                 break;
             case PanelPage.AssistiveTouch:
@@ -308,7 +308,7 @@ internal sealed class SidePanel : Border
             {
                 LinkState.Good => Look.Good,
                 LinkState.Bad => Look.Bad,
-                LinkState.Checking => Look.Warn,
+                LinkState.Waiting => Look.Warn,
                 _ => Look.ButtonBorder,
             }, 10);
             var text = new StackPanel { Spacing = 2, Margin = new Thickness(10, 0, 0, 0) };

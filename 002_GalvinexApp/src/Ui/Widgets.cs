@@ -24,15 +24,18 @@ static class Widgets
         IBrush? brush = null, FontWeight weight = FontWeight.Normal) =>
         new() { Text = text, FontSize = size, Foreground = brush ?? Look.Text, FontWeight = weight, TextWrapping = TextWrapping.Wrap };
 
-    /// <summary>A flat rounded button — primary is the one filled with the accent colour.</summary>
-    public static Button Button(string text, Action clicked, bool primary = false)
+    /// <summary>
+    /// A flat rounded button — primary is the one filled with the accent colour; one that is not
+    /// filled shows only its border over what lies behind it.
+    /// </summary>
+    public static Button Button(string text, Action clicked, bool primary = false, bool filled = true)
     {
         // A primary button uses Look.Accent for both fill and border, so its edge blends in.
         // Focusable is false, so keyboard focus never lands on it.
         var b = new Button
         {
             Content = new TextBlock { Text = text, FontSize = 13, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap },
-            Background = primary ? Look.Accent : Look.Button,
+            Background = primary ? Look.Accent : filled ? Look.Button : Brushes.Transparent,
             Foreground = primary ? Look.OnAccent : Look.Text,
             BorderBrush = primary ? Look.Accent : Look.ButtonBorder,
             BorderThickness = new Thickness(1),
