@@ -151,7 +151,7 @@ internal static class Program
     }
 
     /// <summary>The switches the program was started with.</summary>
-    internal static Options Asked { get; private set; } = new();
+    internal static Options Asked { get; set; } = new();
 }
 
 internal sealed class Options
@@ -270,7 +270,7 @@ internal sealed class App : Application
     /// per-process temporary folder with no parts listed; the real program uses the data folder and
     /// five part names.
     /// </summary>
-    private static Parts Compose()
+    internal static Parts Compose()
     {
         Log log = Log;
         Options asked = Program.Asked;
@@ -330,7 +330,7 @@ internal sealed class App : Application
     /// Switches that look at the finished window: a page opened on its own, and the program's
     /// own picture saved to a file — for checking how a page looks.
     /// </summary>
-    private static void AfterOpening(MainWindow window)
+    internal static void AfterOpening(MainWindow window)
     {
         Options asked = Program.Asked;
         // Matching ignores case, so --panel=more opens the More page; an unknown name fails
