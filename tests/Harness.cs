@@ -4,6 +4,7 @@ using System.Reflection;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Galvinex.App;
 using Galvinex.App.Demo;
 using Galvinex.App.Ui;
@@ -11,15 +12,20 @@ using Galvinex.Core.App;
 using Galvinex.Core.Demo;
 
 [assembly: AvaloniaTestApplication(typeof(Galvinex.Tests.Harness))]
+// The switches and the data folder are read from the process's environment.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Galvinex.Tests;
 
 public static class Harness
 {
+    /// <summary>Settings, log and marks go to a folder of the tests' own, set before AppPaths is read.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void OwnFolder() =>
+        Environment.SetEnvironmentVariable("GALVINEX_DATA_DIR", Path.Combine(Path.GetTempPath(), "galvinex-tests-" + Environment.ProcessId));
+
     public static AppBuilder BuildAvaloniaApp()
     {
-        // Settings, log and marks go to a folder of the tests' own.
-        Environment.SetEnvironmentVariable("GALVINEX_DATA_DIR", Path.Combine(Path.GetTempPath(), "galvinex-tests-" + Environment.ProcessId));
         return AppBuilder.Configure<App.App>().UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
@@ -37,15 +43,31 @@ public static class Harness
         return (window, phone);
     }
 
+    /// <summary>The demonstration with the phone connected and its picture live on the window.</summary>
+    internal static (MainWindow Window, FakePhone Phone) Live(params string[] args)
+    {
+        var (window, phone) = Open(["--demo", .. args]);
+        if (!Pump(() => window.Situation?.Links.All(l => l.State != LinkState.Bad) == true
+                     && window.Parts.Hid.GetStatus() is { Connected: true, PointReady: true } && window.Parts.Frames.Sequence > 0))
+            throw new TimeoutException("the demonstration did not come up");
+        // The picture takes clicks from the next status tick on.
+        Pump(600);
+        return (window, phone);
+    }
+
+    internal static SidePanel Panel(MainWindow window) => window.GetVisualDescendants().OfType<SidePanel>().Single();
+
     /// <summary>Runs the dispatcher until the condition holds or the time is up.</summary>
     public static bool Pump(Func<bool> until, int ms = 5000)
     {
         var clock = Stopwatch.StartNew();
         while (!until() && clock.ElapsedMilliseconds < ms)
         {
-            Dispatcher.UIThread.RunJobs();
+            // A frame of the dispatcher's own loop, so its timers run as they do in the program.
+            var frame = new DispatcherFrame();
+            DispatcherTimer.RunOnce(() => frame.Continue = false, TimeSpan.FromMilliseconds(20));
+            Dispatcher.UIThread.PushFrame(frame);
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Thread.Sleep(10);
         }
         return until();
     }
