@@ -15,6 +15,8 @@ public class WindowTests
 {
     // The window is 416 by 780; the picture fills the 360 left of the button column.
     static readonly Point Middle = new(180, 390);
+    // Where Middle lands on the fake phone's 393 by 852 screen.
+    static readonly (double X, double Y) FakePhoneMiddle = (393 / 2.0, 852 / 2.0);
 
     static void Click(MainWindow w, Point p)
     {
@@ -73,8 +75,6 @@ public class WindowTests
         w.Close();
     }
 
-    static readonly (double X, double Y) FakePhoneMiddle = (393 / 2.0, 852 / 2.0);
-
     [AvaloniaFact]
     public void APhoneThatIgnoresThePointerEndsInTheAssistiveTouchBanner()
     {
@@ -117,7 +117,7 @@ public class WindowTests
         Assert.True(Harness.Pump(() => w.Situation.Card?.Fix == Fix.ShowCable));
         w.Apply(Fix.ShowCable);
         Assert.Equal(PanelPage.Cable, Harness.Panel(w).Page);
-        // A phone never connected gets the pairing page, and the reconnect part is forgiven.
+        // A phone never connected gets the pairing page.
         w.Apply(Fix.ShowPairing);
         Assert.Equal(PanelPage.Pairing, Harness.Panel(w).Page);
         // A restart brings the picture back.
