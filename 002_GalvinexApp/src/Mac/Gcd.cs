@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 
 namespace Galvinex.App.Mac;
 
-/// <summary>Grand Central Dispatch, for the Bluetooth queue.</summary>
+/// <summary>Grand Central Dispatch, for the Bluetooth queue and the picture's two queues.</summary>
 internal static class Gcd
 {
 	private const string LibSystem = "/usr/lib/libSystem.B.dylib";

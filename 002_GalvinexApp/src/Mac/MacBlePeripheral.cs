@@ -779,7 +779,8 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
     /// <summary>
     /// Draws up the GATT table of a keyboard and pointer and queues its services in _toAdd: the
     /// Generic Attribute service with Service Changed, device information, battery, and the HID
-    /// service with one report characteristic per report id.
+    /// service with an input report characteristic per report id and an output report for the
+    /// keyboard's id.
     /// </summary>
     private void BuildServices()
     {

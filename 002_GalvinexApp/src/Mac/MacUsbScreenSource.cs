@@ -4,8 +4,9 @@
  * session reads it, and its video output hands every frame, as BGRA, to the FrameStore. When the
  * phone's sound is wanted, an audio preview output plays it through the Mac. All session work runs
  * on one serial dispatch queue and the frames arrive on another; a two-second timer looks for a
- * phone that came or went. The window marks the "picture" part around Start; the sound is marked
- * here, under "sound", around its first opening.
+ * phone that came or went, or for access given after it was refused. The window marks the
+ * "picture" part around Start and each opening; the sound is marked here, under "sound", at every
+ * opening, from adding its output until the session runs.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -176,7 +177,7 @@ internal sealed class MacUsbScreenSource : IScreenSource
 		ObjC.SendVoid(output, ObjC.Sel("setSampleBufferDelegate:queue:"), _delegate, _frameQueue);
 		bool added = ObjC.SendBool(session, ObjC.Sel("canAddOutput:"), output) is not 0;
 		if (added) ObjC.SendVoid(session, ObjC.Sel("addOutput:"), output);
-		ObjC.CFRelease(output);   // the session holds it now
+		ObjC.CFRelease(output);   // the session holds it now if it was added; else it goes here
 		if (!added)
 		{
 			ObjC.CFRelease(session);
@@ -233,13 +234,16 @@ internal sealed class MacUsbScreenSource : IScreenSource
 		return 0;
 	}
 
-	/// Runs on _queue every two seconds: a phone that came is opened, one that went is closed.
+	/// <summary>
+	/// Runs on _queue every two seconds: a phone that came, or access given after a refusal, is
+	/// opened; one that went is closed.
+	/// </summary>
 	private void Watch()
 	{
 		if (_disposed) return;
 		if (_session is 0)
 		{
-			if (_state is ScreenState.NoDevice) Open();
+			if (_state is ScreenState.NoDevice or ScreenState.NotAllowed) Open();
 			return;
 		}
 		if (ObjC.SendBool(_device, ObjC.Sel("isConnected")) is 0)
