@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Galvinex.App.Ui;
 using Galvinex.Core;
 using Galvinex.Core.App;
@@ -142,8 +143,18 @@ public class WindowTests
     [AvaloniaFact]
     public void PanelSwitchOpensItsPageAndShotSwitchSavesAPngAndCloses()
     {
-        var (w, _) = Harness.Open("--demo", "--panel=diagnostics");
-        Assert.True(Harness.Pump(() => Harness.Panel(w).Page == PanelPage.Diagnostics));
+        var (w, _) = Harness.Live("--panel=diagnostics");
+        Assert.Equal(PanelPage.Diagnostics, Harness.Panel(w).Page);
+        // The page opened again after the phone left shows the links once it is back.
+        var screen = (Galvinex.App.Demo.DemoScreen)w.Parts.Screen;
+        w.ShowPanel(PanelPage.None);
+        screen.Pretend = ScreenState.NoDevice;
+        Assert.True(Harness.Pump(() => w.Situation.Links.Any(l => l.State == LinkState.Bad)));
+        w.ShowPanel(PanelPage.Diagnostics);
+        screen.Restart();
+        Assert.True(Harness.Pump(() => w.Situation.Links.All(l => l.State != LinkState.Bad)));
+        var shown = Harness.Panel(w).GetLogicalDescendants().OfType<Avalonia.Controls.TextBlock>().Select(t => t.Text).ToList();
+        Assert.All(w.Situation.Links, l => Assert.Contains(l.Text, shown));
         w.Close();
 
         string file = Path.Combine(Path.GetTempPath(), $"galvinex-shot-{Environment.ProcessId}.png");

@@ -400,7 +400,7 @@ public static class Lang
         ["Домой"] = "Acasă",
         ["Доступ к «Камере»"] = "Acces la „Cameră”",
         ["Если Mac спросит про аксессуар, нажмите «Разрешить»."] = "Dacă Mac-ul întreabă despre un accesoriu, faceți clic pe „Permiteți”.",
-        ["Ещё"] = "Setări",
+        ["Ещё"] = "Mai multe",
         ["Завершить «{0}»"] = "Închide {0}",
         ["Закрыть"] = "Închide",
         ["Заметка {0}"] = "Notița {0}",

@@ -80,7 +80,7 @@ sealed class DemoScreen : IScreenSource, IDisposable
             // A phone that is not ready shows no frame at all.
             if (_frames.Size.Item1 != 0) _frames.Clear();
             // The store no longer holds the picture, so a full repaint must follow once the phone
-            // is Ready again.
+            // is Live again.
             _drawnVersion = -1;
             return;
         }
@@ -230,7 +230,8 @@ sealed class DemoScreen : IScreenSource, IDisposable
     }
 
     /// <summary>
-    /// Stopping the timer ends all further drawing and storing of frames.
+    /// Stopping the timer ends all further drawing and storing of frames; the render target is
+    /// let go with it.
     /// </summary>
-    public void Dispose() => _timer.Stop();
+    public void Dispose() { _timer.Stop(); _target.Dispose(); }
 }

@@ -204,7 +204,7 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
             // Clearing the flag lets the message be said again if the section later trips once
             // more.
             _trippedSaid = false;
-            // This is the only place where _callBackMark is set to true.
+            // _callBackMark is set to true here and before each later try, below.
             _callBack.Guard.Enter(CallBackPart);   // left again when the call is settled
             _callBackMark = true;
             Say("making CBCentralManager, to call a known phone back");
@@ -222,6 +222,8 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
         // Until the central reports PoweredOn the tick waits; the state callback also hangs up any
         // calls in hand when the state drops.
         if (ObjC.SendInt(_central, ObjC.Sel("state")) != ObjC.CbState.PoweredOn) return;   // the delegate tells us
+        // A try after a settled one enters the Guard section again; it is left when this try is settled.
+        if (!_callBackMark) { _callBack.Guard.Enter(CallBackPart); _callBackMark = true; }
         // The known phones, as NSUUIDs.
         var readers = new List<nint>();
         // Ids that NSUUID cannot parse give 0 and are skipped, so one bad stored id does not stop

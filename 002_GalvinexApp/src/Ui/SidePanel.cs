@@ -29,8 +29,8 @@ internal sealed class SidePanel : Border
     private readonly TextBlock _title;
     private readonly StackPanel _body;
     /// <summary>
-    /// The key Update last rebuilt from. It starts empty and Show never resets it, but Show
-    /// rebuilds on its own anyway.
+    /// The key Update last rebuilt from. It starts empty, and Show empties it when it rebuilds on
+    /// its own, so the next Update rebuilds from the page Show made.
     /// </summary>
     private string _linksKey = string.Empty;
 
@@ -80,6 +80,7 @@ internal sealed class SidePanel : Border
         IsVisible = page != PanelPage.None;
         if (page != PanelPage.None)
         {
+            _linksKey = string.Empty;
             Rebuild();
         }
     }
