@@ -1,12 +1,6 @@
 /*
  * Declares the panel pages and the icon signs that the main window's code picks from.
  */
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Threading;
-using Galvinex.Core;
-using Galvinex.Core.Screen;
-
 namespace Galvinex.App.Ui;
 
 internal enum PanelPage
