@@ -139,15 +139,15 @@ internal static class Program
         // On the mac the computer's own preference list is read from the system — it is the
         // answer.  Shells often export LANG=C, which says nothing and is not an answer.
         if (OperatingSystem.IsMacOS())
-            try { string from = Mac.MacPlatform.PreferredLanguage(); if (!string.IsNullOrEmpty(from)) return from; }
+            try { string from = MacPlatform.PreferredLanguage(); if (!string.IsNullOrEmpty(from)) return from; }
             catch (Exception) { }
         // LC_ALL wins over LANG when it is set and not empty; C, POSIX and C.-prefixed values
         // carry no language and give null. For example, LANG=ru_RU.UTF-8 with no LC_ALL returns
         // ru_RU.UTF-8.
-        string? say = Environment.GetEnvironmentVariable("LC_ALL");
-        string? tongue = say is { Length: > 0 } ? say : Environment.GetEnvironmentVariable("LANG");
-        return string.IsNullOrEmpty(tongue) || tongue == "C" || tongue == "POSIX" || tongue.StartsWith("C.", StringComparison.Ordinal)
-             ? null : tongue;
+        string? lcAll = Environment.GetEnvironmentVariable("LC_ALL");
+        string? language = lcAll is { Length: > 0 } ? lcAll : Environment.GetEnvironmentVariable("LANG");
+        return string.IsNullOrEmpty(language) || language == "C" || language == "POSIX" || language.StartsWith("C.", StringComparison.Ordinal)
+             ? null : language;
     }
 
     /// <summary>The switches the program was started with.</summary>
@@ -251,12 +251,12 @@ internal sealed class App : Application
         {
             // Item texts come from Lang.F with the application name filled in. The first item
             // opens the More page, and Q with the Meta modifier is the quit shortcut.
-            NativeMenuItem settings = new(Lang.F("О программе «{0}»", Name)),
+            NativeMenuItem about = new(Lang.F("О программе «{0}»", Name)),
                            quit = new(Lang.F("Завершить «{0}»", Name)) { Gesture = new KeyGesture(Key.Q, Avalonia.Input.KeyModifiers.Meta) };
-            settings.Click += (_, _) => { window.Activate(); window.ShowPanel(PanelPage.More); };
+            about.Click += (_, _) => { window.Activate(); window.ShowPanel(PanelPage.More); };
             quit.Click += (_, _) => desktop.TryShutdown();
             NativeMenu menu = new();
-            menu.Add(settings);
+            menu.Add(about);
             menu.Add(new NativeMenuItemSeparator());
             menu.Add(quit);
             NativeMenu.SetMenu(this, menu);
@@ -277,7 +277,7 @@ internal sealed class App : Application
         bool demo = asked.Demo != null;
         Settings settings = new Settings(demo ? null : AppPaths.SettingsFile, log.Write);
         CrashGuard guard = new CrashGuard(demo ? Path.Combine(Path.GetTempPath(), $"galvinex-demo-{Environment.ProcessId}") : AppPaths.Data, log.Write,
-            demo ? Array.Empty<string>() : new[] { Parts.BluetoothPart, Parts.PicturePart, "language", Parts.CallBackPart, "sound" });
+            demo ? Array.Empty<string>() : new[] { Parts.BluetoothPart, Parts.PicturePart, MacPlatform.LanguagePart, Parts.CallBackPart, MacUsbScreenSource.SoundPart });
         FrameStore frames = new FrameStore();
         PressWatch watch = new PressWatch();
 

@@ -78,7 +78,7 @@ sealed class DemoScreen : IScreenSource, IDisposable
         if (Pretend != ScreenState.Live)
         {
             // A phone that is not ready shows no frame at all.
-            if (_frames.Size.Item1 != 0) _frames.Clear();
+            if (_frames.Size.W != 0) _frames.Clear();
             // The store no longer holds the picture, so a full repaint must follow once the phone
             // is Live again.
             _drawnVersion = -1;
@@ -93,18 +93,17 @@ sealed class DemoScreen : IScreenSource, IDisposable
 
         // Nothing changed and the stored frame is recent, so this tick does nothing.
         if (version == _drawnVersion && minute == _drawnMinute && !refresh) return;
-        // True whenever the phone state or the minute changed, not only the minute; false means
-        // this tick only re-stores an overdue frame.
-        var minuteMoved = version != _drawnVersion || minute != _drawnMinute;
+        // True whenever the phone state or the minute changed; false means this tick only
+        // re-stores an overdue frame.
+        var sceneChanged = version != _drawnVersion || minute != _drawnMinute;
         _drawnVersion = version;
         _drawnMinute = minute;
 
         // Only a new scene pays for painting and for swapping the red and blue channels; a frame
         // that is stored because it is overdue is exactly the same picture as the one before it.
-        if (minuteMoved)
+        if (sceneChanged)
         {
-            var target = _target;
-            using (var g = target.CreateDrawingContext())
+            using (var g = _target.CreateDrawingContext())
                 Paint(g);
             // Straight into the FrameStore as raw pixels.
             fixed (byte* p = _pixels)

@@ -225,21 +225,21 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
         // A try after a settled one enters the Guard section again; it is left when this try is settled.
         if (!_callBackMark) { _callBack.Guard.Enter(CallBackPart); _callBackMark = true; }
         // The known phones, as NSUUIDs.
-        var readers = new List<nint>();
+        var uuids = new List<nint>();
         // Ids that NSUUID cannot parse give 0 and are skipped, so one bad stored id does not stop
         // the others.
         foreach (string id in known)
         {
             nint uuid = ObjC.Send(ObjC.Alloc("NSUUID"),
                                   ObjC.Sel("initWithUUIDString:"), ObjC.String(id));
-            if (uuid is not 0) readers.Add(uuid);
+            if (uuid is not 0) uuids.Add(uuid);
         }
         // retrievePeripheralsWithIdentifiers gives the peripherals macOS still knows by these ids.
-        nint found = readers.Count == 0 ? 0
-                   : ObjC.Send(_central, ObjC.Sel("retrievePeripheralsWithIdentifiers:"), ObjC.Array(readers.ToArray()));
+        nint found = uuids.Count == 0 ? 0
+                   : ObjC.Send(_central, ObjC.Sel("retrievePeripheralsWithIdentifiers:"), ObjC.Array(uuids.ToArray()));
         // Each NSUUID came from alloc/init and is owned here; after the array is built, that
         // ownership is handed back.
-        foreach (nint r in readers) ObjC.CFRelease(r);   // the array retains them itself
+        foreach (nint u in uuids) ObjC.CFRelease(u);   // the array retains them itself
         // A found value of 0 (no valid ids) counts as an empty result here.
         int count = ObjC.Count(found);
         // An empty answer means macOS no longer holds any of these phones, so repeated calls

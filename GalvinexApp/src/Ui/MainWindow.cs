@@ -457,7 +457,7 @@ internal sealed class MainWindow : Window
 
         var screen = p.Screen.State;
         var hid = p.Hid.GetStatus();
-        var log = p.Guard;
+        var guard = p.Guard;
 
         // A change of picture-source state is logged with its problem; entering Opening also
         // starts the opening clock.
@@ -483,9 +483,9 @@ internal sealed class MainWindow : Window
         var situation = Situations.Tell(new Facts(
             screen, p.Screen.Problem, p.Screen.DeviceName, stale,
             screen == ScreenState.Opening ? now - _openingSince : 0,
-            log.Tripped("picture"),
+            guard.Tripped(Parts.PicturePart),
             hid,
-            log.Tripped("bluetooth"),
+            guard.Tripped(Parts.BluetoothPart),
             p.Watch.Get(now),
             p.Settings.PhoneWasConnected));
         // Kept for CopyReport and the panel.
@@ -579,14 +579,14 @@ internal sealed class MainWindow : Window
     {
         // The guard remembers what was entered and not left; StartParts skips a source whose mark
         // tripped.
-        var log = Parts.Guard;
+        var guard = Parts.Guard;
 
         // Bluetooth has started once the radio answers, or says why it cannot.
         if (_bluetoothStarting && (hid.Radio != RadioState.Off || hid.Error is not null))
         {
             // Leaves the mark entered by StartBluetooth.
             _bluetoothStarting = false;
-            log.Leave("bluetooth");
+            guard.Leave(Parts.BluetoothPart);
         }
 
         // A fresh connection is marked until it has held five seconds.
@@ -596,7 +596,7 @@ internal sealed class MainWindow : Window
             // being marked again.
             _bluetoothMark = true;
             _connectedMarkAt = now;
-            log.Enter("bluetooth");
+            guard.Enter(Parts.BluetoothPart);
         }
         if (_bluetoothMark)
         {
@@ -606,7 +606,7 @@ internal sealed class MainWindow : Window
             {
                 _bluetoothMark = false;
                 _bluetoothSettled = hid.Connected;
-                log.Leave("bluetooth");
+                guard.Leave(Parts.BluetoothPart);
             }
         }
         // Any drop clears settled, so the next connection is watched again.
@@ -619,7 +619,7 @@ internal sealed class MainWindow : Window
             // The mark entered by StartPicture is kept when the source runs, now held as
             // _pictureMark until the picture is steady; any other state leaves it.
             _pictureStarting = false;
-            if (screen != ScreenState.Live) log.Leave("picture");
+            if (screen != ScreenState.Live) guard.Leave(Parts.PicturePart);
             else _pictureMark = true;
         }
 
@@ -627,7 +627,7 @@ internal sealed class MainWindow : Window
         if (screen == ScreenState.Opening && !_pictureMark && !_pictureStarting)
         {
             _pictureMark = true;
-            log.Enter("picture");
+            guard.Enter(Parts.PicturePart);
         }
         // Two cases joined by ||: the picture has been live for 3000 ms, or the source has reached
         // a failed state.
@@ -635,7 +635,7 @@ internal sealed class MainWindow : Window
             || _pictureMark && screen is ScreenState.NoDevice or ScreenState.NotAllowed or ScreenState.Failed)
         {
             _pictureMark = false;
-            log.Leave("picture");
+            guard.Leave(Parts.PicturePart);
         }
     }
 
@@ -643,15 +643,15 @@ internal sealed class MainWindow : Window
     public void StartParts()
     {
         // Bluetooth first, so its permission is asked before the recording one.
-        if (!Parts.Guard.Tripped("bluetooth")) StartBluetooth();
+        if (!Parts.Guard.Tripped(Parts.BluetoothPart)) StartBluetooth();
         // Started only when its own mark did not trip.
-        if (!Parts.Guard.Tripped("picture")) StartPicture();
+        if (!Parts.Guard.Tripped(Parts.PicturePart)) StartPicture();
     }
 
     private void StartBluetooth()
     {
         // Entered before Start, so a crash inside Start leaves the mark for the next run to see.
-        Parts.Guard.Enter("bluetooth");
+        Parts.Guard.Enter(Parts.BluetoothPart);
         _bluetoothStarting = true;
         Parts.Log.Write("[view ] starting Bluetooth");
         Parts.Hid.Start();
@@ -661,7 +661,7 @@ internal sealed class MainWindow : Window
     {
         // Entered before Start for the same reason as Bluetooth; TendMarks leaves it once the
         // start is over.
-        Parts.Guard.Enter("picture");
+        Parts.Guard.Enter(Parts.PicturePart);
         _pictureStarting = true;
         Parts.Log.Write("[view ] starting the picture source");
         try { Parts.Screen.Start(); }
@@ -727,11 +727,11 @@ internal sealed class MainWindow : Window
 
             case Fix.ForgivePicture:
                 // The trip is forgiven before the start enters the mark again.
-                Parts.Guard.Forgive("picture");
+                Parts.Guard.Forgive(Parts.PicturePart);
                 StartPicture();
                 break;
             case Fix.ForgiveBluetooth:
-                Parts.Guard.Forgive("bluetooth");
+                Parts.Guard.Forgive(Parts.BluetoothPart);
                 StartBluetooth();
                 break;
 
@@ -743,7 +743,7 @@ internal sealed class MainWindow : Window
                 // A phone that was connected before gets the reconnect page, otherwise the pairing
                 // page.
                 ShowPanel(Parts.Settings.PhoneWasConnected ? PanelPage.PairingAgain : PanelPage.Pairing);
-                Parts.Guard.Forgive("reconnect");
+                Parts.Guard.Forgive(Parts.CallBackPart);
                 Parts.Hid.CallBackAgain();
                 break;
 

@@ -171,16 +171,16 @@ public sealed class FakePhone
     {
         // Each mask pairs a bit in the low nibble with its match in the high nibble. Bits 0x22
         // make letters upper case.
-        bool shift = (modifiers & 0x11) != 0;
+        bool control = (modifiers & 0x11) != 0;
         bool gui = (modifiers & 0x88) != 0;
-        bool alt = (modifiers & 0x22) != 0;
+        bool shift = (modifiers & 0x22) != 0;
 
         foreach (var k in keys)
         {
             // A key already held in the previous report is skipped, so holding a key does not
             // repeat it.
             if (_keys.Contains(k)) continue;
-            if (shift && k == 0x2C)                       // Shift+Space: switch language
+            if (control && k == 0x2C)                     // Control+Space: switch language
             {
                 LanguageSwitches++;
                 // Cycles through Languages and wraps from the last back to index 0.
@@ -190,14 +190,14 @@ public sealed class FakePhone
             {
                 GoHome();
             }
-            else if (!shift && !gui)
+            else if (!control && !gui)
             {
                 // 0x2A deletes the last character and does nothing on empty text. 0x04 to 0x1D
                 // give letters, so 0x0B gives 'h'. 0x1E to 0x26 give '1' to '9', and 0x27 gives
                 // '0'. Other usages add nothing.
                 if (k == 0x2A) { if (Typed.Length > 0) Typed = Typed[..^1]; }
                 else if (k == 0x2C) Typed += " ";
-                else if (k is >= 0x04 and <= 0x1D) Typed += (char)((alt ? 'A' : 'a') + k - 0x04);
+                else if (k is >= 0x04 and <= 0x1D) Typed += (char)((shift ? 'A' : 'a') + k - 0x04);
                 else if (k is >= 0x1E and <= 0x26) Typed += (char)('1' + k - 0x1E);
                 else if (k == 0x27) Typed += "0";
                 // Only the last 40 characters are kept.

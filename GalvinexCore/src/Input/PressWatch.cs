@@ -26,7 +26,7 @@ public readonly record struct PressState(
 /// </summary>
 public sealed class PressWatch
 {
-    // How long a press gets to land on the screen before it counts against the seat.
+    // How long a press gets to land on the screen before it counts as unanswered.
     public const int AnswerMs = 2000;
     // How long after the last input a change with nothing waiting is neither an answer nor the screen's own.
     private const int FollowMs = 3000;
@@ -51,8 +51,8 @@ public sealed class PressWatch
     /// </summary>
     private int _dismissedAt;
     /// <summary>
-    /// Set when the screen drew on its own while presses were unanswered; it makes Get choose Lost
-    /// over Apparently.
+    /// Set when the screen drew on its own while presses were unanswered; it makes Get choose
+    /// NotAnsweredAlive over NotAnswered.
     /// </summary>
     private bool _alive;
     private long _nudgeAt;
