@@ -832,11 +832,11 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
     {
         // Every report characteristic uses the same type, so the descriptor made below is what
         // tells them apart.
-        nint c = Characteristic(0x2A4D, properties, null, permissions);
+        nint c = Characteristic(HidDescriptors.Report, properties, null, permissions);
         // Two bytes: the report id first, then the report type.
         byte[] reference = [reportId, reportType];
         nint d = ObjC.Send(ObjC.Alloc("CBMutableDescriptor"), ObjC.Sel("initWithType:value:"),
-                           Uuid(HidDescriptors.Short(0x2908)), ObjC.Data(reference));
+                           Uuid(HidDescriptors.Short(HidDescriptors.ReportReference)), ObjC.Data(reference));
         if (d is 0) throw new InvalidOperationException("the report reference descriptor was not made");
         // Setting descriptors replaces any that are already there; each report gets exactly this
         // one.
@@ -924,7 +924,7 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
         var data = ObjC.Dictionary(
             (ObjC.Constant("CoreBluetooth", "CBAdvertisementDataLocalNameKey", "kCBAdvDataLocalName"), ObjC.String(_name)),
             (ObjC.Constant("CoreBluetooth", "CBAdvertisementDataServiceUUIDsKey", "kCBAdvDataServiceUUIDs"),
-             ObjC.Array(Uuid(HidDescriptors.Short(0x1812))))
+             ObjC.Array(Uuid(HidDescriptors.Short(HidDescriptors.HidService))))
         );
         Say("announcing as \"" + _name + "\"");
         // The outcome arrives later through DidStartAdvertising and OnAdvertising.
@@ -1162,10 +1162,10 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
             // no listeners.
             nint characteristic = reportId switch
             {
-                1 => _keyboardIn,
-                2 => _mouseIn,
-                3 => _absoluteIn,
-                4 => _consumerIn,
+                HidPayload.Keyboard => _keyboardIn,
+                HidPayload.Mouse => _mouseIn,
+                HidPayload.Absolute => _absoluteIn,
+                HidPayload.Consumer => _consumerIn,
                 _ => IntPtr.Zero,
             };
             // With no phone subscribed, the report is dropped and the caller hears false.

@@ -41,7 +41,7 @@ internal static class MacParts
 			: null;
 
 		return (new MacUsbScreenSource(frames, guard, settings.PhoneSound),
-			new MacBlePeripheral("Galvinex iPhone", callBacks),
+			new MacBlePeripheral(Situations.BluetoothName, callBacks),
 			new MacPlatform(log, guard));
 	}
 }

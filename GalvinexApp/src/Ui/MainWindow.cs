@@ -268,10 +268,10 @@ internal sealed class MainWindow : Window
         foreach (var b in new[] { _home, _language, _keyboard, _camera, _light, _more }) b.HorizontalAlignment = HorizontalAlignment.Center;
         upper.VerticalAlignment = VerticalAlignment.Top;
 
-        // This 56 is the button column width added in every window-width sum below.
+        // The button column, whose width is added in every window-width sum below.
         var buttons = new Border
         {
-            Width = 56, Background = Look.Panel, BorderBrush = Look.Line, BorderThickness = new Thickness(1, 0, 0, 0),
+            Width = Look.ColumnWidth, Background = Look.Panel, BorderBrush = Look.Line, BorderThickness = new Thickness(1, 0, 0, 0),
             Child = bottom,
         };
 
@@ -344,8 +344,8 @@ internal sealed class MainWindow : Window
         {
             // The saved width is the client width without the panel, so the picture is that minus
             // 56, at least 200; a saved 416 gives a 360 picture.
-            _pictureWidth = Math.Max(200, w - 56);
-            Width = _pictureWidth + 56; Height = h;
+            _pictureWidth = Math.Max(200, w - Look.ColumnWidth);
+            Width = _pictureWidth + Look.ColumnWidth; Height = h;
             Position = new PixelPoint(x, y);
             WindowStartupLocation = WindowStartupLocation.Manual;
         }
@@ -353,7 +353,7 @@ internal sealed class MainWindow : Window
         {
             Height = 780;
             _pictureWidth = Math.Round(Height / aspect);
-            Width = _pictureWidth + 56;
+            Width = _pictureWidth + Look.ColumnWidth;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
         }
 
@@ -371,7 +371,7 @@ internal sealed class MainWindow : Window
             {
                 Height = Math.Max(MinHeight, fit);
                 _pictureWidth = Math.Round(Height / aspect);
-                Width = _pictureWidth + 56 + (_panel.IsVisible ? 300 : 0);
+                Width = _pictureWidth + Look.ColumnWidth + (_panel.IsVisible ? Look.PanelWidth : 0);
             }
 
             // The position held from another screen, or offscreen, when the screen has changed.
@@ -400,7 +400,7 @@ internal sealed class MainWindow : Window
         // The widest picture that still fits: screen width less the button column, an open panel
         // and 40 of margin, or 1400 when no screen is known.
         var maximum = s is null ? 1400
-            : s.WorkingArea.Width / s.Scaling - 56 - (_panel.IsVisible ? 300 : 0) - 40;
+            : s.WorkingArea.Width / s.Scaling - Look.ColumnWidth - (_panel.IsVisible ? Look.PanelWidth : 0) - 40;
 
         // The height stays; only the width follows the picture, clamped to leave the window on the screen.
         var aspect = (double)height / Math.Max(1, width);
@@ -410,7 +410,7 @@ internal sealed class MainWindow : Window
         // Math.Max keeps the upper bound at least 200, as Math.Clamp throws when its minimum
         // exceeds its maximum. A height of 780 with a 1170 x 2532 frame gives 780 / 2.164 = 360.
         _pictureWidth = Math.Clamp(Math.Round(h / aspect), 200, Math.Max(200, maximum));
-        Width = _pictureWidth + 56 + (_panel.IsVisible ? 300 : 0);
+        Width = _pictureWidth + Look.ColumnWidth + (_panel.IsVisible ? Look.PanelWidth : 0);
     }
 
     public void ShowPanel(PanelPage page)
@@ -421,15 +421,15 @@ internal sealed class MainWindow : Window
         // The panel takes its width from this window, not the other way round: everything else
         // sizes itself, and only the picture can give. Its width is remembered before it appears,
         // or the answer would come already narrowed.
-        if (wasOpen) _pictureWidth = Math.Max(200, ClientSize.Width - 56 - 300);
-        else if (ClientSize.Width > 100) _pictureWidth = Math.Max(200, ClientSize.Width - 56);
+        if (wasOpen) _pictureWidth = Math.Max(200, ClientSize.Width - Look.ColumnWidth - Look.PanelWidth);
+        else if (ClientSize.Width > 100) _pictureWidth = Math.Max(200, ClientSize.Width - Look.ColumnWidth);
 
         // Whether the panel is open is read back after Show rather than worked out from the page.
         _panel.Show(page);
         var isOpen = _panel.IsVisible;
 
         // The window grows or shrinks by the panel, so the picture keeps its width.
-        if (wasOpen != isOpen) Width = _pictureWidth + 56 + (isOpen ? 300 : 0);
+        if (wasOpen != isOpen) Width = _pictureWidth + Look.ColumnWidth + (isOpen ? Look.PanelWidth : 0);
         // Each button lights only for its own page, so both go dark for None or any other page.
         _more.Lit = page == PanelPage.More;
         _light.Lit = page == PanelPage.Diagnostics;
@@ -478,7 +478,7 @@ internal sealed class MainWindow : Window
         // -1 means no frame yet; a frame 1200 ms ago gives 1200, which is live while the source
         // runs, and 4000 or more is not.
         var stale = lastFrame == 0 ? -1 : now - lastFrame;
-        var live = screen == ScreenState.Live && stale >= 0 && stale < 4000;
+        var live = screen == ScreenState.Live && stale >= 0 && stale < Situations.StaleMs;
 
         var situation = Situations.Tell(new Facts(
             screen, p.Screen.Problem, p.Screen.DeviceName, stale,
@@ -851,7 +851,7 @@ internal sealed class MainWindow : Window
         // Order: header, one line per link, picture and Bluetooth problems, system facts, a
         // separator, then at most the last 200 log lines.
         var sb = new StringBuilder();
-        sb.AppendLine(CultureInfo.InvariantCulture, $"Galvinex iPhone 1.4, {RuntimeInformation.OSDescription}, system version {Environment.OSVersion.Version}, {RuntimeInformation.ProcessArchitecture}");
+        sb.AppendLine(CultureInfo.InvariantCulture, $"Galvinex iPhone {Program.Version}, {RuntimeInformation.OSDescription}, system version {Environment.OSVersion.Version}, {RuntimeInformation.ProcessArchitecture}");
         var s = Situation;
         if (s is not null)
             foreach (var link in s.Links)
@@ -994,7 +994,7 @@ internal sealed class MainWindow : Window
             // The width saved leaves out the panel, matching how PlaceWindow reads it back.
             if (WindowState == WindowState.Normal)
                 Parts.Settings.SetWindow(Position.X, Position.Y,
-                    (int)Math.Round(ClientSize.Width - (_panel.IsVisible ? 300 : 0)),
+                    (int)Math.Round(ClientSize.Width - (_panel.IsVisible ? Look.PanelWidth : 0)),
                     (int)Math.Round(ClientSize.Height));
 
             _input.WindowDeactivated();   // a key left held is let go

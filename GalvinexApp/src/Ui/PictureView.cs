@@ -17,6 +17,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Galvinex.Core.Input;
 using Galvinex.Core.Screen;
+using HidDescriptors = Galvinex.Core.Hid.HidDescriptors;
 
 namespace Galvinex.App.Ui;
 
@@ -192,8 +193,8 @@ internal sealed class PictureView : Control, IPhoneSurface
         if (!Live || picture.Width <= 0)
             return new Place(false, 0, 0);
         bool inside = picture.Contains(p);
-        int x = (int)Math.Round(Math.Clamp((p.X - picture.X) / picture.Width, 0, 1) * 32767);
-        int y = (int)Math.Round(Math.Clamp((p.Y - picture.Top) / picture.Height, 0, 1) * 32767);
+        int x = (int)Math.Round(Math.Clamp((p.X - picture.X) / picture.Width, 0, 1) * HidDescriptors.AbsoluteMax);
+        int y = (int)Math.Round(Math.Clamp((p.Y - picture.Top) / picture.Height, 0, 1) * HidDescriptors.AbsoluteMax);
         return new Place(inside, x, y);
     }
 

@@ -250,7 +250,7 @@ internal sealed class SidePanel : Border
 
         _body.Children.Add(Widgets.Separator());
         _body.Children.Add(Widgets.Text(Lang.T("Щелчок: нажатие. Удержание: долгое нажатие. Два пальца: прокрутка. Правая кнопка: «Домой». Esc: клавиатура снова у Mac."), 12, Look.Muted));
-        _body.Children.Add(Widgets.Text(Lang.F("Galvinex iPhone {0}. Картинка по кабелю, управление по Bluetooth.", "1.4"), 12, Look.Muted));
+        _body.Children.Add(Widgets.Text(Lang.F("Galvinex iPhone {0}. Картинка по кабелю, управление по Bluetooth.", Program.Version), 12, Look.Muted));
     }
 
     /// <summary>

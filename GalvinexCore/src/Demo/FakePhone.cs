@@ -69,15 +69,15 @@ public sealed class FakePhone
             {
                 // Each case requires the full report length; a short payload matches no case and
                 // is ignored.
-                case HidPayload.Absolute when p.Length >= 5:
+                case HidPayload.Absolute when p.Length >= HidReports.AbsolutePointerReportLength:
                     Absolute(p[0], p[1] | (p[2] << 8), p[3] | (p[4] << 8)); break;
-                case HidPayload.Mouse when p.Length >= 6:
+                case HidPayload.Mouse when p.Length >= HidReports.MouseReportLength:
                     // Casting to short restores the sign: bytes FF FF give -1, not 65535.
                     Relative((short)(p[1] | (p[2] << 8)), (short)(p[3] | (p[4] << 8))); break;
-                case HidPayload.Keyboard when p.Length >= 8:
+                case HidPayload.Keyboard when p.Length >= HidReports.KeyboardReportLength:
                     // Empty zero slots are removed, so the keys array holds only pressed usages.
                     Keyboard(p[0], p.AsSpan(2, 6).ToArray().Where(k => k != 0).ToArray()); break;
-                case HidPayload.Consumer when p.Length >= 1:
+                case HidPayload.Consumer when p.Length >= HidReports.ConsumerReportLength:
                     Consumer(p[0]); break;
             }
         }
@@ -92,8 +92,8 @@ public sealed class FakePhone
         // 196.5 points.
         if (x != _absX || y != _absY)
         {
-            PointerX = x * WidthPt / 32767.0;
-            PointerY = y * HeightPt / 32767.0;
+            PointerX = x * WidthPt / HidDescriptors.AbsoluteMax;
+            PointerY = y * HeightPt / HidDescriptors.AbsoluteMax;
             _absX = x; _absY = y;
             Version++;
         }
@@ -217,8 +217,8 @@ public sealed class FakePhone
         // For example, 0x00 followed by 0x05 both goes home and toggles the screen keyboard.
         byte ended = (byte)(keys & ~_consumer);
         _consumer = keys;
-        if ((ended & 0x04) != 0) GoHome();
-        if ((ended & 0x01) != 0)
+        if ((ended & HidDescriptors.ConsumerMenu) != 0) GoHome();
+        if ((ended & HidDescriptors.ConsumerEject) != 0)
         {
             ScreenKeyboard = !ScreenKeyboard;
             Version++;

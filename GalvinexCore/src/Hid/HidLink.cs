@@ -424,7 +424,7 @@ public sealed class HidLink : IAsyncDisposable
         // The volatile field is read once, so the check and the call see the same peripheral.
         IHidPeripheral? p = _peripheral;
         if (p is { ConsumerSubscribers: > 0 }) {
-            ConsumerKey(0x04);
+            ConsumerKey(HidDescriptors.ConsumerMenu);
             return;
         }
 
@@ -607,7 +607,7 @@ public sealed class HidLink : IAsyncDisposable
         Wake();
     }
 
-    public void ToggleScreenKeyboard() => ConsumerKey(0x01);
+    public void ToggleScreenKeyboard() => ConsumerKey(HidDescriptors.ConsumerEject);
 
     /// <summary>
     /// A Consumer-page key: pressed, held for 50 ms, released.
@@ -915,7 +915,7 @@ public sealed class HidLink : IAsyncDisposable
                 // of the height above it: at aspect 2.17 the surface is 393 × 2.17 ≈ 853 pt tall,
                 // giving a 341 pt swipe in steps of at most 30 pt.
                 await PressAtAsync(peripheral, 16383, 32567, cancellation);
-                var heightPt = ToPoints(0, 32767).yPt;
+                var heightPt = ToPoints(0, HidDescriptors.AbsoluteMax).yPt;
                 var goalYPt = _estimateYPt - heightPt * 0.4;
                 // Ends once the estimate passes the goal or the rest is shorter than the smallest
                 // step.
@@ -990,8 +990,8 @@ public sealed class HidLink : IAsyncDisposable
     /// </summary>
     async Task MoveAbsoluteAsync(IHidPeripheral peripheral, int x, int y,
         CancellationToken cancellation) {
-        x = Math.Clamp(x, 0, 32767);
-        y = Math.Clamp(y, 0, 32767);
+        x = Math.Clamp(x, 0, HidDescriptors.AbsoluteMax);
+        y = Math.Clamp(y, 0, HidDescriptors.AbsoluteMax);
 
         // At the same place with no relative moves since, nothing is sent. Otherwise the aside
         // report goes 8 units left, or right when x is below 8.
@@ -1012,8 +1012,8 @@ public sealed class HidLink : IAsyncDisposable
     /// known — and presses there.
     /// </summary>
     async Task PressAtAsync(IHidPeripheral peripheral, int x, int y, CancellationToken cancellation) {
-        x = Math.Clamp(x, 0, 32767);
-        y = Math.Clamp(y, 0, 32767);
+        x = Math.Clamp(x, 0, HidDescriptors.AbsoluteMax);
+        y = Math.Clamp(y, 0, HidDescriptors.AbsoluteMax);
         // Judged before the move, because MoveAbsoluteAsync clears _relativeSinceAbsolute.
         bool cameFromUnknown = _absX < 0 || _relativeSinceAbsolute;
 
@@ -1138,7 +1138,7 @@ public sealed class HidLink : IAsyncDisposable
 
         // A grip in the top 45% when the finger goes up, or in the bottom 45% when it goes down,
         // is moved to a fixed row in the opposite half, leaving room to travel.
-        var heightPt = ToPoints(0, 32767).yPt;
+        var heightPt = ToPoints(0, HidDescriptors.AbsoluteMax).yPt;
         var gripYPt = ToPoints(gripX, gripY).yPt;
         if (backlogPt < 0 && gripYPt < heightPt * 0.45)
             gripY = 20315;
@@ -1209,7 +1209,7 @@ public sealed class HidLink : IAsyncDisposable
             aspect = 2.17;
 
         // For example, y = 32767 at aspect 2.17 gives 393 × 2.17 = 852.81 pt.
-        return (x * ScreenWidthPt / 32767, y * ScreenWidthPt * aspect / 32767);
+        return (x * ScreenWidthPt / HidDescriptors.AbsoluteMax, y * ScreenWidthPt * aspect / HidDescriptors.AbsoluteMax);
     }
 
     /// <summary>The report units for a step of this many points, interpolated in the table.</summary>

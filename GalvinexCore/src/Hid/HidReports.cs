@@ -23,8 +23,8 @@ public static class HidReports
     /// </summary>
     public static byte[] AbsolutePointer(MouseButtons buttons, int x, int y) => new[] {
         (byte)((byte)buttons & 0x07),
-        (byte)(Math.Clamp(x, 0, 0x7FFF) & 0xFF), (byte)(Math.Clamp(x, 0, 0x7FFF) >> 8),
-        (byte)(Math.Clamp(y, 0, 0x7FFF) & 0xFF), (byte)(Math.Clamp(y, 0, 0x7FFF) >> 8),
+        (byte)(Math.Clamp(x, 0, HidDescriptors.AbsoluteMax) & 0xFF), (byte)(Math.Clamp(x, 0, HidDescriptors.AbsoluteMax) >> 8),
+        (byte)(Math.Clamp(y, 0, HidDescriptors.AbsoluteMax) & 0xFF), (byte)(Math.Clamp(y, 0, HidDescriptors.AbsoluteMax) >> 8),
     };
 
     public static byte[] Consumer(byte keys) => new[] { (byte)(keys & 0x0F) };
