@@ -21,7 +21,7 @@ internal sealed class IconButton : Control
     /// sees it.
     /// </summary>
     private bool _over, _down, _lit;
-    private Avalonia.Media.IBrush? _lightBrush;
+    private IBrush? _lightBrush;
 
     public IconButton(Sign icon, string tip, Action clicked)
     {
@@ -39,7 +39,7 @@ internal sealed class IconButton : Control
     public Sign Sign { get; }
 
     /// <summary>The fill of the light sign; null — the sign's own colour.</summary>
-    public Avalonia.Media.IBrush? LightBrush
+    public IBrush? LightBrush
     {
         get => _lightBrush;
         set
@@ -52,7 +52,7 @@ internal sealed class IconButton : Control
         }
     }
 
-    public System.Action Clicked { get; }
+    public Action Clicked { get; }
 
     /// <summary>A lit button is drawn in the accent colour.</summary>
     public bool Lit { get { return _lit; } set { if (_lit == value) return; _lit = value; InvalidateVisual(); } }
@@ -61,12 +61,12 @@ internal sealed class IconButton : Control
 
     public override void Render(DrawingContext g)
     {
-        Avalonia.Rect r = new(Bounds.Size);
+        Rect r = new(Bounds.Size);
         Point c = r.Center;
         // Subtracting one keeps the outline within the bounds: 44 wide gives radius 21.
         double radius = Min(r.Width, r.Height) / 2 - 1;
         // Pressed wins over hover: a pressed button is filled with the border colour.
-        Avalonia.Media.IBrush back = _down ? Look.ButtonBorder : _over ? Look.ButtonHover : Look.Button;
+        IBrush back = _down ? Look.ButtonBorder : _over ? Look.ButtonHover : Look.Button;
         g.DrawEllipse(back, new Pen(_lit ? Look.Accent : Look.ButtonBorder, _lit ? 1.6 : 1), c, radius, radius);
         // The icon square is 1.36 times the radius and centred: radius 21 gives a 28.56 square
         // whose corner is 14.28 left of and above the centre.
@@ -99,7 +99,7 @@ internal sealed class IconButton : Control
         InvalidateVisual();
         // Clicks only when this control saw the press and the pointer is still inside its bounds
         // at release.
-        if (was && new Avalonia.Rect(Bounds.Size).Contains(e.GetPosition(this)))
+        if (was && new Rect(Bounds.Size).Contains(e.GetPosition(this)))
         {
             e.Handled = true;
             Clicked();
@@ -147,7 +147,7 @@ internal static class Icons
                 g.DrawLine(weak, At(0.22, 0.67), At(0.78, 0.67));
                 break;
             case Sign.Keyboard:
-                Avalonia.Rect board = new Avalonia.Rect(At(0.12, 0.27), At(0.88, 0.73));
+                Rect board = new Rect(At(0.12, 0.27), At(0.88, 0.73));
                 g.DrawRectangle(null, pen, board, size * 0.07, size * 0.07);
                 double dot = size * 0.035;
                 // Five key dots from x 0.25 to 0.75 in the top row, and four in the second row
@@ -160,7 +160,7 @@ internal static class Icons
                 g.DrawLine(pen, At(0.34, 0.61), At(0.66, 0.61));
                 break;
             case Sign.Camera:
-                Avalonia.Rect body = new Avalonia.Rect(At(0.13, 0.32), At(0.87, 0.78));
+                Rect body = new Rect(At(0.13, 0.32), At(0.87, 0.78));
                 g.DrawRectangle(null, pen, body, size * 0.07, size * 0.07);
                 g.DrawLine(pen, At(0.38, 0.32), At(0.44, 0.22));
                 g.DrawLine(pen, At(0.44, 0.22), At(0.56, 0.22));
@@ -195,6 +195,6 @@ internal static class Icons
     /// unchanged.
     /// </summary>
     private static IBrush Faded(IBrush brush) => brush is ISolidColorBrush s
-        ? new SolidColorBrush(Avalonia.Media.Color.FromArgb(85, s.Color.R, s.Color.G, s.Color.B))
+        ? new SolidColorBrush(Color.FromArgb(85, s.Color.R, s.Color.G, s.Color.B))
         : brush;
 }

@@ -153,7 +153,7 @@ internal sealed class MainWindow : Window
         UseLayoutRounding = true;
 
         _picture = new PictureView(parts.Frames);
-        _input = new PhoneInput(parts.Hid, s => parts.Log.Write(s), _picture,
+        _input = new PhoneInput(parts.Hid, parts.Log.Write, _picture,
             (milliseconds, elapsed) => new UiOneShot(milliseconds, elapsed));
         // The picture and the input refer to each other, so this link is set once both exist.
         _picture.Input = _input;

@@ -73,7 +73,7 @@ internal sealed class PictureView : Control, IPhoneSurface
 
         // A width of zero means the store holds no picture; _seen still follows the store's
         // sequence so a later Read starts from the current value.
-        if (_frames.Size.Item1 == 0)
+        if (_frames.Size.W == 0)
         {
             if (_hasPicture) { _hasPicture = false; InvalidateVisual(); }
             _seen = _frames.Sequence;
@@ -109,8 +109,8 @@ internal sealed class PictureView : Control, IPhoneSurface
         int rowBytes = Math.Min(stride, locked.RowBytes);
         for (int row = 0; row < height; row++)
         {
-            Buffer.MemoryCopy((void*)((nint)pixels + row * (long)stride),
-                (void*)((nint)locked.Address + row * (long)locked.RowBytes), rowBytes, rowBytes);
+            Buffer.MemoryCopy((void*)(pixels + row * (long)stride),
+                (void*)(locked.Address + row * (long)locked.RowBytes), rowBytes, rowBytes);
         }
     }
 

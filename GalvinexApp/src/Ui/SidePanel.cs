@@ -59,7 +59,7 @@ internal sealed class SidePanel : Border
         _body = new StackPanel { Spacing = 10, Margin = new Thickness(16, 4, 16, 16) };
         // With horizontal scrolling disabled, the stack is measured at the viewer's width, so
         // wrapped text stays inside the panel instead of growing sideways.
-        var scroll = new ScrollViewer { Content = _body, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        var scroll = new ScrollViewer { Content = _body, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
 
         var column = new DockPanel();
         // The header is docked to the top and the scroll viewer, added last, fills the rest of the

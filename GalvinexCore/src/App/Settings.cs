@@ -208,7 +208,7 @@ public sealed class Settings
                     ? (width, height) : (0, 0);
         }
         // The setter stores any size; the range is checked only when reading.
-        set => Set(PictureShapeKey, FormattableString.Invariant($"{value.Item1}x{value.Item2}"));
+        set => Set(PictureShapeKey, FormattableString.Invariant($"{value.Width}x{value.Height}"));
     }
 
     /// <summary>Where the window was and how big it was, if a run before this one left it anywhere.</summary>

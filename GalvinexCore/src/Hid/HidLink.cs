@@ -869,13 +869,13 @@ public sealed class HidLink : IAsyncDisposable
 
             case OpKind.Keyboard:
                 await WaitForReportSlotAsync(cancellation);
-                HidPeripheralSending.SendKeyboard(peripheral, op.Modifiers, op.Usages ?? Array.Empty<byte>());
+                peripheral.SendKeyboard(op.Modifiers, op.Usages ?? Array.Empty<byte>());
                 _lastReportAt = _clock.ElapsedMilliseconds;
                 break;
 
             case OpKind.Consumer:
                 await WaitForReportSlotAsync(cancellation);
-                HidPeripheralSending.SendConsumer(peripheral, op.Consumer);
+                peripheral.SendConsumer(op.Consumer);
                 _lastReportAt = _clock.ElapsedMilliseconds;
                 break;
 
@@ -930,13 +930,13 @@ public sealed class HidLink : IAsyncDisposable
                 // Empty keyboard report, empty relative mouse report, lift, then empty consumer
                 // report, each sent in its own report slot.
                 await WaitForReportSlotAsync(cancellation);
-                HidPeripheralSending.SendKeyboard(peripheral, KeyModifiers.None, Array.Empty<byte>());
+                peripheral.SendKeyboard(KeyModifiers.None, Array.Empty<byte>());
                 _lastReportAt = _clock.ElapsedMilliseconds;
                 await SendRelativeAsync(peripheral, MouseButtons.None, 0, 0, 0, cancellation);
                 if (_pressed)
                     await LiftAsync(peripheral, cancellation);
                 await WaitForReportSlotAsync(cancellation);
-                HidPeripheralSending.SendConsumer(peripheral, 0);
+                peripheral.SendConsumer(0);
                 _lastReportAt = _clock.ElapsedMilliseconds;
                 break;
         }
@@ -960,7 +960,7 @@ public sealed class HidLink : IAsyncDisposable
     async Task SendRelativeAsync(IHidPeripheral peripheral, MouseButtons buttons,
         int dx, int dy, int wheel, CancellationToken cancellation) {
         await WaitForReportSlotAsync(cancellation);
-        HidPeripheralSending.SendMouse(peripheral, buttons, dx, dy, wheel);
+        peripheral.SendMouse(buttons, dx, dy, wheel);
         _lastReportAt = _clock.ElapsedMilliseconds;
 
         // Only a step with motion makes the absolute position stale; a buttons-only report does
@@ -972,7 +972,7 @@ public sealed class HidLink : IAsyncDisposable
     async Task SendAbsoluteAsync(IHidPeripheral peripheral, MouseButtons buttons, int x, int y,
         CancellationToken cancellation) {
         await WaitForReportSlotAsync(cancellation);
-        HidPeripheralSending.SendAbsolutePointer(peripheral, buttons, x, y);
+        peripheral.SendAbsolutePointer(buttons, x, y);
         _lastReportAt = _clock.ElapsedMilliseconds;
 
         // Only a real position change restarts the settle clock used by PressAtAsync.
@@ -1277,11 +1277,11 @@ public sealed class HidLink : IAsyncDisposable
             try {
                 // The final release reports go directly, without the queue or report spacing,
                 // since the pump has been stopped.
-                HidPeripheralSending.SendKeyboard(peripheral, KeyModifiers.None, Array.Empty<byte>());
-                HidPeripheralSending.SendMouse(peripheral, MouseButtons.None, 0, 0, 0);
+                peripheral.SendKeyboard(KeyModifiers.None, Array.Empty<byte>());
+                peripheral.SendMouse(MouseButtons.None, 0, 0, 0);
                 if (_pressed)
-                    HidPeripheralSending.SendAbsolutePointer(peripheral, MouseButtons.None, _pressX, _pressY);
-                HidPeripheralSending.SendConsumer(peripheral, 0);
+                    peripheral.SendAbsolutePointer(MouseButtons.None, _pressX, _pressY);
+                peripheral.SendConsumer(0);
             } catch (Exception) { }
         }
 

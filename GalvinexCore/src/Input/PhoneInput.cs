@@ -37,7 +37,7 @@ public sealed class PhoneInput : IDisposable
     /// </summary>
     private (char Type, int X, int Y)? _waitingMove;
 
-    public PhoneInput(Core.Hid.HidLink hid, Action<string> log, IPhoneSurface surface, Func<int, Action, IOneShot> oneShot)
+    public PhoneInput(HidLink hid, Action<string> log, IPhoneSurface surface, Func<int, Action, IOneShot> oneShot)
     {
         _hid = hid;
         _log = log;
