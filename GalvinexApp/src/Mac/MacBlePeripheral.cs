@@ -1063,9 +1063,9 @@ internal sealed partial class MacBlePeripheral : ICallsBack, IHidPeripheral, IDi
         byte[]? value = characteristic == _reportMap ? HidDescriptors.ExtendedReportMapValue
                       : characteristic == _protocolMode ? [1]
                       : characteristic == _battery ? [100]
-                      : characteristic == _keyboardIn ? new byte[8]
-                      : characteristic == _mouseIn ? new byte[6]
-                      : characteristic == _absoluteIn ? new byte[5]
+                      : characteristic == _keyboardIn ? new byte[HidReports.KeyboardReportLength]
+                      : characteristic == _mouseIn ? new byte[HidReports.MouseReportLength]
+                      : characteristic == _absoluteIn ? new byte[HidReports.AbsolutePointerReportLength]
                       : characteristic == _consumerIn ? [0]
                       : characteristic == _keyboardOut ? [0]
                       : null;
