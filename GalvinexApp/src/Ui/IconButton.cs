@@ -94,12 +94,12 @@ internal sealed class IconButton : Control
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
     {
         base.OnPointerReleased(e);
-        bool was = _down;
+        bool wasDown = _down;
         _down = false;
         InvalidateVisual();
         // Clicks only when this control saw the press and the pointer is still inside its bounds
         // at release.
-        if (was && new Rect(Bounds.Size).Contains(e.GetPosition(this)))
+        if (wasDown && new Rect(Bounds.Size).Contains(e.GetPosition(this)))
         {
             e.Handled = true;
             Clicked();

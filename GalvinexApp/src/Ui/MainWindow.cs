@@ -77,7 +77,7 @@ internal sealed class MainWindow : Window
     /// </summary>
     private readonly HashSet<PhysicalKey> _keysDown = new();
 
-    // The window opens wide enough for touch, or exactly one it was left at.
+    // The picture's width: wide enough for touch, or exactly the one the window was left at.
     private double _pictureWidth;
 
     /// <summary>
@@ -99,7 +99,8 @@ internal sealed class MainWindow : Window
     /// </summary>
     private bool _closing;
 
-    // A ten seconds while connected is enough, and cheap enough to do always.
+    // When the last keep-awake pulse went: one every ten seconds while connected is enough, and
+    // cheap enough to do always.
     private long _keepAwakeAt;
 
     /// <summary>
